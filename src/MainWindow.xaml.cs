@@ -70,9 +70,9 @@ namespace IxleFen
                     // through the object's runtime type info.
                     Type comType = DynamicTypeHelper.GetType(update);
 
-                    MethodInfo jsonGetHW = comType.GetMethod("get_DriverHardwareID");
+                    MethodInfo hwidGetter = comType.GetMethod("get_DriverHardwareID");
 
-                    string updatehwid = (string)jsonGetHW.Invoke(update, null);
+                    string updatehwid = (string)hwidGetter.Invoke(update, null);
                     if (string.Equals(updatehwid, hwid, StringComparison.OrdinalIgnoreCase) || (updateAll==true))
                        updatesToDowload.Add(update);
 
@@ -144,11 +144,11 @@ namespace IxleFen
 
                 Type comType = DynamicTypeHelper.GetType(update);
 
-                MethodInfo jsonGetMan = comType.GetMethod("get_DriverManufacturer");
-                MethodInfo jsonGetHW = comType.GetMethod("get_DriverHardwareID");
+                MethodInfo manufacturerGetter = comType.GetMethod("get_DriverManufacturer");
+                MethodInfo hwidGetter = comType.GetMethod("get_DriverHardwareID");
 
-                string manufacturer = (string)jsonGetMan.Invoke(update, null);
-                string hwid = (string)jsonGetHW.Invoke(update, null);
+                string manufacturer = (string)manufacturerGetter.Invoke(update, null);
+                string hwid = (string)hwidGetter.Invoke(update, null);
 
                 DebugPrint((manufacturer.Contains("Ixnetec") ? "* " : "  ") + manufacturer + " : " + hwid);
 
